@@ -13,7 +13,7 @@ namespace powerAPS.WebView
 {
     public class WebViewWindow : Form
     {
-        const string BaseUrl = "https://developer.api.autodesk.com";
+        static string BaseUrl => Environment.GetEnvironmentVariable("APS_BASE_URL") ?? "https://developer.api.autodesk.com";
         private readonly RegistryShare.AuthenticationInfo _authenticationInfo;
         private int _usernameRetryCount;
         private int _passwordRetryCount;

@@ -1,0 +1,13 @@
+using System;
+
+namespace powerAPS.WebView
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            new WebViewWindow().ShowDialog();
+        }
+    }
+}
