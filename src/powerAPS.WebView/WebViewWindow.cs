@@ -66,7 +66,7 @@ namespace powerAPS.WebView
                 string browserExecutableFolder = Directory.EnumerateDirectories(assemblyFolder, "WebView2Runtime").FirstOrDefault();
                 string userDataFolder = Path.Combine(Path.GetTempPath(), "powerAPS");
                 CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions();
-                var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
+                var env = await CoreWebView2Environment.CreateAsync(browserExecutableFolder, userDataFolder, options);
                 await webView.EnsureCoreWebView2Async(env);
             }
 
@@ -78,6 +78,7 @@ namespace powerAPS.WebView
             if (_authenticationInfo.DeleteCookies)
             {
                 webView.CoreWebView2.CookieManager.DeleteAllCookies();
+                Exit("");
             }
         }
 
@@ -85,7 +86,6 @@ namespace powerAPS.WebView
         {
             if (_authenticationInfo == null || _authenticationInfo.DeleteCookies)
             {
-                Exit("");
                 return;
             }
 

@@ -1,5 +1,5 @@
 // Stand-in for the WebView2 runtime and its Windows Forms control (package Microsoft.Web.WebView2), which run only on Windows.
-// It loads pages with System.Net; it has no script engine and no renderer: it writes the scripts and HTML it is given to standard output.
+// It takes a while to start, as the runtime's browser process does, and loads pages with System.Net; it has no script engine and no renderer: it writes the scripts and HTML it is given to standard output.
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -90,6 +90,7 @@ namespace Microsoft.Web.WebView2.Core
         internal async void Navigate(Uri uri)
         {
             var navigation = ++_navigation;
+            await _control.Initialization;
             await Task.Yield();
             if (navigation != _navigation)
                 return;
@@ -158,6 +159,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control, ISupportInitialize
     {
         private Uri _source;
+        internal Task Initialization = Task.CompletedTask;
 
         public bool AllowExternalDrop { get; set; }
         public CoreWebView2CreationProperties CreationProperties { get; set; }
@@ -183,7 +185,7 @@ namespace Microsoft.Web.WebView2.WinForms
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             CoreWebView2 = new CoreWebView2(this);
-            return Task.CompletedTask;
+            return Initialization = Task.Delay(100);
         }
 
         public Task<string> ExecuteScriptAsync(string script)
