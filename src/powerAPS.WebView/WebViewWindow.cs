@@ -20,9 +20,9 @@ namespace powerAPS.WebView
 
         public WebViewWindow()
         {
-            var r = new RegistryShare();
-            _authenticationInfo = r.GetAuthenticationInfo();
-            r.SetError("APS Login: Unknown error!");
+            var registryShare = new RegistryShare();
+            _authenticationInfo = registryShare.GetAuthenticationInfo();
+            registryShare.SetError("APS Login: Unknown error!");
 
             InitializeComponent();
 
@@ -209,8 +209,7 @@ namespace powerAPS.WebView
                 var uri = new Uri(e.Uri);
                 var query = HttpUtility.ParseQueryString(uri.Query);
                 var authorizationCode = query.Get("code");
-                var r = new RegistryShare();
-                r.SetCode(authorizationCode);
+                new RegistryShare().SetCode(authorizationCode);
                 webView.NavigateToString("<html><header></header><body><p>" + WebUtility.HtmlEncode(authorizationCode) + "</p></body></hmtl>");
                 Exit();
             }
@@ -218,8 +217,7 @@ namespace powerAPS.WebView
 
         private void Exit(string error = "")
         {
-            var r = new RegistryShare();
-            r.SetError(error);
+            new RegistryShare().SetError(error);
             if (this.InvokeRequired)
                 this.Invoke(new Action(() =>
                 {
