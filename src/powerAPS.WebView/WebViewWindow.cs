@@ -231,7 +231,7 @@ namespace powerAPS.WebView
             }
         }
 
-        #region Icon
+        #region Designer
 
         protected override void Dispose(bool disposing)
         {
